@@ -51,6 +51,7 @@ namespace Repo2Example
             level.name = "Level - " + name;
             level.NarrativeName = name;
             level.ResourcePath = name.Replace(" ", string.Empty);
+            level.StartRooms.Add(new PrefabRef { ResourcePath = level.ResourcePath + "/Start Room" });
             return level;
         }
 
