@@ -258,7 +258,7 @@ namespace Repo2Mod
                     CreateSpawnPoints(roomRoot.transform);
                 }
 
-                // Both calls return null here, so Configure receives null text meshes.
+                // Question board and meta text sit on the front wall between the two doors.
                 TextMesh questionText = CreateQuestionBoard(roomRoot.transform, room);
                 TextMesh metaText = CreateMetaText(roomRoot.transform, room);
                 Light questionLight = CreateQuestionLight(roomRoot.transform, room.Question.AccentColor);
@@ -479,12 +479,12 @@ namespace Repo2Mod
 
         private static TextMesh CreateQuestionBoard(Transform parent, DoorRoomData room)
         {
-            return null;
+            return CreateText(parent, "Question Board", new Vector3(0f, 4.1f, 9.4f), 64, 0.06f, room.Question.Prompt, Color.white, TextAnchor.MiddleCenter);
         }
 
         private static TextMesh CreateMetaText(Transform parent, DoorRoomData room)
         {
-            return null;
+            return CreateText(parent, "Question Meta", new Vector3(0f, 1.9f, 9.4f), 48, 0.045f, $"QUESTION {room.RoomNumber}", new Color(0.72f, 0.86f, 0.97f), TextAnchor.MiddleCenter);
         }
 
         /// <summary>
