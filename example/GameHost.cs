@@ -163,7 +163,8 @@ namespace Repo2Example
             }
 
             Repo2DoorRoomVisual room = CurrentRoom();
-            text.AppendLine(room != null ? $"Room {room.RoomNumber}: {room.QuestionPrompt}" : "Room: none");
+            string Board(string name) => room.GetComponentsInChildren<TextMesh>().FirstOrDefault(t => t.gameObject.name == name)?.text.Replace("\n", " / ");
+            text.AppendLine(room != null ? $"Room {room.RoomNumber} board: \"{Board("Question Board")}\" | \"{Board("Question Meta")}\"" : "Room: none");
             foreach (Repo2LogoPanel panel in room != null ? room.GetComponentsInChildren<Repo2LogoPanel>().OrderBy(p => p.transform.localPosition.x) : Enumerable.Empty<Repo2LogoPanel>())
             {
                 bool isLeft = panel.transform.localPosition.x < 0f;
