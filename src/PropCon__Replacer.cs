@@ -484,6 +484,12 @@ namespace Repo2Mod
 
                     // Each visible logo pixel is pushed 8% toward white before blending.
                     sample = Color.Lerp(sample, Color.white, 0.08f);
+                    // A counterfeit is a near miss: its colour channels are rotated, the variant seed
+                    // picking the direction, so a fake card never matches the real one.
+                    if (counterfeit)
+                    {
+                        sample = (variantSeed & 1) == 0 ? new Color(sample.g, sample.b, sample.r, sample.a) : new Color(sample.b, sample.r, sample.g, sample.a);
+                    }
 
                     var destX = Mathf.RoundToInt(startX + x);
                     var destY = Mathf.RoundToInt(startY + y);
