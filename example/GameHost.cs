@@ -142,7 +142,8 @@ namespace Repo2Example
         public static string Describe()
         {
             var text = new StringBuilder();
-            GameObject ui = GameObject.Find("Repo2Ui");
+            // The newest overlay is the one the live runtime drives.
+            GameObject ui = Engine.AllGameObjects().LastOrDefault(g => g.name == "Repo2Ui");
             Transform[] parts = ui != null ? ui.GetComponentsInChildren<Transform>(true) : Array.Empty<Transform>();
             bool Shown(string name) => parts.Any(p => p.gameObject.name == name && p.gameObject.activeInHierarchy);
             string Read(string name) => parts.Select(p => p.GetComponent<Text>()).FirstOrDefault(t => t != null && t.gameObject.name == name)?.text ?? string.Empty;

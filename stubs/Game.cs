@@ -504,6 +504,11 @@ public sealed class PlayerAvatar : MonoBehaviour
         rb = GetComponent<Rigidbody>();
     }
 
+    private void Update()
+    {
+        FinalHealCheck();
+    }
+
     public void Spawn(Vector3 position, Quaternion rotation)
     {
         transform.SetPositionAndRotation(position, rotation);
