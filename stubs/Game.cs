@@ -591,7 +591,6 @@ public static class SemiFunc
     public static bool textInputFocused;
 
     public static bool IsMultiplayer() => GameManager.Multiplayer();
-    public static bool IsMasterClient() => IsMultiplayer() && PhotonNetwork.IsMasterClient;
     public static bool IsMasterClientOrSingleplayer() => !IsMultiplayer() || PhotonNetwork.IsMasterClient;
     public static bool MasterOnlyRPC(PhotonMessageInfo info) => !IsMultiplayer() || (info.Sender != null && info.Sender.IsMasterClient);
     public static int StatGetRunCurrency() => runCurrency;

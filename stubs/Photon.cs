@@ -30,12 +30,9 @@ namespace Photon.Realtime
         internal Player(int actorNumber)
         {
             ActorNumber = actorNumber;
-            NickName = "Player " + actorNumber;
         }
 
         public int ActorNumber { get; }
-        public string NickName { get; set; }
-        public bool IsLocal => Photon.Pun.PhotonNetwork.LocalPlayer == this;
         public bool IsMasterClient => ActorNumber == 1;
     }
 
@@ -49,7 +46,6 @@ namespace Photon.Realtime
             }
         }
 
-        public string Name { get; set; } = "Stand-in room";
         public Hashtable CustomProperties { get; } = new Hashtable();
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
         public int PlayerCount => Players.Count;
@@ -83,26 +79,18 @@ namespace Photon.Pun
 
     public struct PhotonMessageInfo
     {
-        public PhotonMessageInfo(Player player, int timestamp, PhotonView view)
+        public PhotonMessageInfo(Player player)
         {
             Sender = player;
-            SentServerTimestamp = timestamp;
-            photonView = view;
         }
 
         public Player Sender { get; }
-        public int SentServerTimestamp { get; }
-        public PhotonView photonView { get; }
     }
 
     public sealed class PhotonView : MonoBehaviour
     {
-        private static int nextViewId = 1;
-
-        public int ViewID { get; set; } = nextViewId++;
         public int OwnerActorNr { get; set; }
         public List<Component> ObservedComponents { get; set; } = new List<Component>();
-        public Player Owner => PhotonNetwork.CurrentRoom != null && PhotonNetwork.CurrentRoom.Players.TryGetValue(OwnerActorNr, out Player p) ? p : null;
 
         /// <summary>Offline every view is ours; in a room the owner's, and the master's for scene views.</summary>
         public bool IsMine => !PhotonNetwork.InRoom || OwnerActorNr == PhotonNetwork.LocalPlayer.ActorNumber || (OwnerActorNr == 0 && PhotonNetwork.IsMasterClient);
@@ -128,7 +116,7 @@ namespace Photon.Pun
                     for (int i = 0; i < declared.Length; i++)
                     {
                         args[i] = declared[i].ParameterType == typeof(PhotonMessageInfo)
-                            ? new PhotonMessageInfo(sender, PhotonNetwork.ServerTimestamp, this)
+                            ? new PhotonMessageInfo(sender)
                             : i < parameters.Length ? parameters[i] : declared[i].DefaultValue;
                     }
 
@@ -145,7 +133,6 @@ namespace Photon.Pun
 
     public class MonoBehaviourPunCallbacks : MonoBehaviourPun
     {
-        public virtual void OnJoinedRoom() { }
         public virtual void OnLeftRoom() { }
     }
 
@@ -165,7 +152,6 @@ namespace Photon.Pun
         public static bool InRoom => CurrentRoom != null;
         public static bool IsConnectedAndReady => InRoom;
         public static bool IsMasterClient => !InRoom || LocalPlayer.IsMasterClient;
-        public static bool OfflineMode => !InRoom;
         public static int ServerTimestamp => Environment.TickCount;
         public static Player[] PlayerList => InRoom ? CurrentRoom.Players.Values.ToArray() : new[] { LocalPlayer };
         public static List<SentRpc> SentRpcs { get; } = new List<SentRpc>();
@@ -175,11 +161,6 @@ namespace Photon.Pun
         {
             CurrentRoom = new Room(Math.Max(1, players));
             LocalPlayer = CurrentRoom.Players[1];
-            foreach (MonoBehaviourPunCallbacks callbacks in Engine.LiveBehaviours().OfType<MonoBehaviourPunCallbacks>().ToArray())
-            {
-                callbacks.OnJoinedRoom();
-            }
-
             return CurrentRoom;
         }
 

@@ -52,28 +52,11 @@ namespace UnityEngine
         }
     }
 
-    public sealed class CapsuleCollider : Collider
-    {
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-
-        public override Bounds bounds
-        {
-            get
-            {
-                Vector3 s = WorldScale;
-                return new Bounds(WorldCenter, new Vector3(2f * radius * s.x, height * s.y, 2f * radius * s.z));
-            }
-        }
-    }
-
     public sealed class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
 
         public Vector3 position
         {
@@ -86,8 +69,6 @@ namespace UnityEngine
             get => transform.rotation;
             set => transform.rotation = value;
         }
-
-        public void MovePosition(Vector3 value) => position = value;
     }
 
     public struct RaycastHit

@@ -123,8 +123,6 @@ namespace UnityEngine
             Resize(width, height);
         }
 
-        public TextureFormat format => TextureFormat.RGBA32;
-
         internal void Resize(int newWidth, int newHeight)
         {
             width = newWidth;
@@ -149,20 +147,7 @@ namespace UnityEngine
 
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
 
-        public Color[] GetPixels()
-        {
-            var result = new Color[pixels.Length];
-            for (int i = 0; i < pixels.Length; i++)
-            {
-                result[i] = pixels[i];
-            }
-
-            return result;
-        }
-
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
 
         /// <summary>u and v run 0..1 over the texture; samples are blended between pixel centers, clamped.</summary>
         public Color GetPixelBilinear(float u, float v)
@@ -275,7 +260,6 @@ namespace UnityEngine
         public int samples => channels == 0 ? 0 : data.Length / channels;
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency == 0 ? 0f : samples / (float)frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, data = new float[lengthSamples * channels], channels = channels, frequency = frequency };
@@ -283,12 +267,6 @@ namespace UnityEngine
         public bool SetData(float[] values, int offsetSamples)
         {
             Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
-
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            Array.Copy(data, offsetSamples * channels, values, 0, Math.Min(values.Length, data.Length - offsetSamples * channels));
             return true;
         }
     }
@@ -329,5 +307,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    /// <summary>Anchors the namespace the plug-in imports; none of its members are called.</summary>
+    public enum ShadowCastingMode { Off, On }
 }
