@@ -1,7 +1,8 @@
 // Stand-in for BepInEx, the plug-in loader the game ships with: the plug-in attribute and base class
 // (Config and Logger made from its [BepInPlugin]), a plain cfg file under Paths.ConfigPath, the paths
 // under a game folder the host picks, a log source writing to the console, and the loader that adds
-// each [BepInPlugin] type of an assembly to a persistent GameObject.
+// each [BepInPlugin] type of an assembly to a persistent GameObject. Also HarmonyX's UnpatchSelf, from
+// the Harmony build BepInEx ships, handed on to Lib.Harmony's UnpatchAll.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
