@@ -42,9 +42,13 @@ while ((line = Console.ReadLine()) != null)
     }
 
     Console.WriteLine($"> {line.Trim()}");
-    bool done = words switch
+    if (words is ["quit"])
     {
-        ["quit"] => false,
+        break;
+    }
+
+    _ = words switch
+    {
         ["left"] or ["right"] => GameHost.WalkIntoDoor(words[0] == "left") || Say("No avatar in a room."),
         ["y"] => Press(KeyCode.Y),
         ["n"] => Press(KeyCode.N),
@@ -53,11 +57,6 @@ while ((line = Console.ReadLine()) != null)
         ["vote", var a, "y" or "n"] when int.TryParse(a, out int actor) => GameHost.Vote(actor, words[2] == "y") || Say("No vote is open in a room."),
         _ => Say("Commands: left, right, y, n, f12, wait S, vote ACTOR y|n, quit"),
     };
-    if (words[0] == "quit")
-    {
-        break;
-    }
-
     Console.Write(GameHost.Describe());
 }
 
