@@ -173,7 +173,14 @@ namespace Repo2Mod
             // fake/.
             var fileName = $"{SanitizeAssetName(logoKey)}.png";
             var bundledPath = Path.Combine(bundledCardsDirectory, counterfeit ? "fake" : "real", fileName);
-            return LoadTextureFromDisk(bundledPath);
+            // A bundled card is read once and then kept in memory under its path.
+            if (!TextureCache.TryGetValue(bundledPath, out var bundledTexture))
+            {
+                bundledTexture = LoadTextureFromDisk(bundledPath);
+                CacheTexture(bundledPath, bundledTexture, false);
+            }
+
+            return bundledTexture;
         }
 
         private static void CacheTexture(string key, Texture2D? texture, bool persistToDisk)

@@ -122,9 +122,13 @@ namespace Repo2Mod
             SetGeneratorField(generator, "State", LevelGenerator.LevelState.Item);
             if (photonRoomActive)
             {
-                PhotonView photonView = GetGeneratorPhotonView(generator);
-                // AllBuffered lets clients who join later still run ItemSetup.
-                photonView.RPC("ItemSetup", RpcTarget.AllBuffered);
+                // Only the authority sends ItemSetup, so it runs once on every client; AllBuffered
+                // lets clients who join later still run it.
+                if (spawnAuthority)
+                {
+                    PhotonView photonView = GetGeneratorPhotonView(generator);
+                    photonView.RPC("ItemSetup", RpcTarget.AllBuffered);
+                }
             }
             else
             {

@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Photon.Pun;
+using Photon.Realtime;
 using UnityEngine;
 
 namespace Repo2Mod
@@ -11,11 +13,12 @@ namespace Repo2Mod
     /// continue-or-cash-out vote after each solved room. In a Photon room the master client owns
     /// the bank, the vote tally and the level change; other clients only request and mirror state.
     /// </summary>
-    internal sealed class Repo2DoorsRunController : MonoBehaviourPun
+    internal sealed class Repo2DoorsRunController : MonoBehaviourPunCallbacks
     {
         /// <summary>
         /// Actor numbers allowed to vote for the pending room, snapshotted on the host when the
-        /// prompt opens. Players who join or die afterwards do not change it.
+        /// prompt opens. Players who join or die afterwards do not change it; one who leaves
+        /// before voting is dropped from it.
         /// </summary>
         private readonly HashSet<int> eligibleContinueVoters = new HashSet<int>();
         /// <summary>
@@ -685,7 +688,7 @@ namespace Repo2Mod
             BroadcastContinuePromptState();
 
             // A decision is made only when every eligible voter has voted. A voter who leaves
-            // without voting keeps the prompt open.
+            // without voting is dropped in OnPlayerLeftRoom.
             if (continueVotes.Count < eligibleContinueVoters.Count)
             {
                 return;
@@ -711,6 +714,33 @@ namespace Repo2Mod
             {
                 photonView.RPC(nameof(CashOutRunRPC), RpcTarget.All, pendingRoomIndex);
             }
+        }
+
+        /// <summary>
+        /// Host only. A voter who leaves before voting no longer counts, so the others can still
+        /// finish the vote; with nobody left, the host alone decides.
+        /// </summary>
+        public override void OnPlayerLeftRoom(Player otherPlayer)
+        {
+            if (!PhotonNetwork.IsMasterClient || continueVotes.ContainsKey(otherPlayer.ActorNumber) || !eligibleContinueVoters.Remove(otherPlayer.ActorNumber))
+            {
+                return;
+            }
+
+            if (eligibleContinueVoters.Count == 0 && PhotonNetwork.LocalPlayer != null)
+            {
+                eligibleContinueVoters.Add(PhotonNetwork.LocalPlayer.ActorNumber);
+            }
+
+            if (continueVotes.Count > 0)
+            {
+                // Registering a cast vote again runs the tally against the smaller voter set.
+                KeyValuePair<int, bool> castVote = continueVotes.First();
+                RegisterContinueVote(castVote.Key, castVote.Value);
+                return;
+            }
+
+            BroadcastContinuePromptState();
         }
 
         private void BroadcastContinuePromptState()

@@ -80,6 +80,20 @@ namespace Repo2Mod
             ApplyIdleColors();
         }
 
+        private void OnDestroy()
+        {
+            // The per-renderer copies made in Initialize belong to this panel alone.
+            if (screenMaterial != null)
+            {
+                Destroy(screenMaterial);
+            }
+
+            if (frameMaterial != null)
+            {
+                Destroy(frameMaterial);
+            }
+        }
+
         private IEnumerator LoadPanelTextureRoutine()
         {
             Texture2D loadedTexture = null;

@@ -125,7 +125,7 @@ internal static class Repo2MazeGeneration
 
         // Both hosts and clients wait here, since the support start room and extraction points
         // arrive over the network and later steps move them.
-        yield return WaitForSupportObjects(blueprint.ExtractionCells.Count);
+        yield return WaitForSupportObjects(GetGeneratorField(generator, "Level", null as Level), blueprint.ExtractionCells.Count);
         SanitizeSupportStartRoom();
 
         // Must run after the support objects exist and after BuildMazeLocal set each cell's
@@ -619,14 +619,16 @@ internal static class Repo2MazeGeneration
         return prefabs;
     }
 
-    private static IEnumerator WaitForSupportObjects(int extractionCount)
+    private static IEnumerator WaitForSupportObjects(Level level, int extractionCount)
     {
-        while (Object.FindObjectsOfType<StartRoom>(true).Length == 0)
+        // Only what SpawnSupportPrefabs could spawn from the level's valid prefabs is waited for.
+        var startRooms = Repo2Reflect.GetField(level, "StartRooms", new List<PrefabRef>());
+        while (startRooms.Any(prefab => prefab != null && prefab.IsValid()) && Object.FindObjectsOfType<StartRoom>(true).Length == 0)
         {
             yield return new WaitForSeconds(0.1f);
         }
 
-        while (Object.FindObjectsOfType<ExtractionPoint>(true).Length < extractionCount)
+        while (GetExtractionPrefabs(level).Count > 0 && Object.FindObjectsOfType<ExtractionPoint>(true).Length < extractionCount)
         {
             yield return new WaitForSeconds(0.1f);
         }
@@ -797,7 +799,7 @@ internal static class Repo2MazeGeneration
             cell.IsExtraction ? 1.5f : 1.15f);
 
         // The volume is 2 units narrower than the room so it stays inside the walls.
-        var roomVolume = CreateRoomVolume(cellRoot.transform, $"Repo2 Room Volume {cell.X}-{cell.Y}", new Vector3(roomSize - 2f, RoomHeight, roomSize - 2f), false, false);
+        var roomVolume = CreateRoomVolume(cellRoot.transform, $"Repo2 Room Volume {cell.X}-{cell.Y}", new Vector3(roomSize - 2f, RoomHeight, roomSize - 2f), false, cell.IsExtraction);
         var levelPoint = CreateLevelPoint(cellRoot.transform, $"Repo2 Level Point {cell.X}-{cell.Y}", Vector3.zero, false);
         Repo2Reflect.SetField(levelPoint, "Room", roomVolume);
         cell.Point = levelPoint;

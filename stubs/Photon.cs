@@ -1,6 +1,6 @@
 // Stand-in for Photon PUN (Photon.Pun, Photon.Realtime, ExitGames.Client.Photon), a game's server:
-// plain. Offline until the host joins a stand-in room; in a room the local player is actor 1 and the
-// master. RPCs to All/AllBuffered/MasterClient run the [PunRPC] method at once by reflection, RPCs for
+// plain. Offline until the host joins a stand-in room; in a room actor 1 is the master and the local
+// player is actor 1 unless the host picks another; a player the host drops leaves the room. RPCs to All/AllBuffered/MasterClient run the [PunRPC] method at once by reflection, RPCs for
 // other clients are only recorded, room properties merge, and DeliverRpc runs an RPC as if another
 // actor had sent it.
 using System;
@@ -134,6 +134,8 @@ namespace Photon.Pun
     public class MonoBehaviourPunCallbacks : MonoBehaviourPun
     {
         public virtual void OnLeftRoom() { }
+
+        public virtual void OnPlayerLeftRoom(Player otherPlayer) { }
     }
 
     public static class PhotonNetwork
@@ -156,12 +158,26 @@ namespace Photon.Pun
         public static Player[] PlayerList => InRoom ? CurrentRoom.Players.Values.ToArray() : new[] { LocalPlayer };
         public static List<SentRpc> SentRpcs { get; } = new List<SentRpc>();
 
-        /// <summary>Host call: joins a stand-in room of the given number of players; the local one is actor 1.</summary>
-        public static Room JoinStandInRoom(int players)
+        /// <summary>Host call: joins a stand-in room of the given number of players as the given actor.</summary>
+        public static Room JoinStandInRoom(int players, int localActor = 1)
         {
             CurrentRoom = new Room(Math.Max(1, players));
-            LocalPlayer = CurrentRoom.Players[1];
+            LocalPlayer = CurrentRoom.Players[localActor];
             return CurrentRoom;
+        }
+
+        /// <summary>Host call: another player leaves the room, and every callback hears of it.</summary>
+        public static void DropStandInPlayer(int actorNumber)
+        {
+            if (CurrentRoom == null || actorNumber == LocalPlayer.ActorNumber || !CurrentRoom.Players.Remove(actorNumber, out Player player))
+            {
+                return;
+            }
+
+            foreach (MonoBehaviourPunCallbacks callbacks in Engine.LiveBehaviours().OfType<MonoBehaviourPunCallbacks>().ToArray())
+            {
+                callbacks.OnPlayerLeftRoom(player);
+            }
         }
 
         public static bool LeaveRoom(bool becomeInactive = true)

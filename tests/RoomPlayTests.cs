@@ -39,6 +39,25 @@ namespace Repo2Mod.Tests
         }
 
         [Fact]
+        public void ItemSetup_IsSentByTheMasterAloneSoEachClientRunsItOnce()
+        {
+            TestGame.Boot();
+            GameHost.SetPlayers(2);
+            PhotonNetwork.SentRpcs.Clear();
+            GameHost.EnterLevel("2 Doors");
+            Assert.Single(PhotonNetwork.SentRpcs, r => r.Method == "ItemSetup");
+
+            PhotonNetwork.LeaveRoom();
+            PhotonNetwork.JoinStandInRoom(2, localActor: 2).SetCustomProperties(new Hashtable { [Repo2Runtime.RoomSeedKey] = 4242 });
+            PhotonNetwork.SentRpcs.Clear();
+            GameHost.Run.UpdateLevel("2 Doors", GameHost.Run.levelsCompleted, false);
+            GameHost.Run.RestartScene();
+
+            Assert.True(Engine.RunUntil(() => LevelGenerator.Instance != null && LevelGenerator.Instance.State == LevelGenerator.LevelState.Done, 30f));
+            Assert.DoesNotContain(PhotonNetwork.SentRpcs, r => r.Method == "ItemSetup");
+        }
+
+        [Fact]
         public void SolveRequests_CountOnlyForTheNextUnsolvedRoomFromALivingPlayerWhileNoVoteIsOpen()
         {
             TestGame.EnterDoors(players: 3);
@@ -75,6 +94,21 @@ namespace Repo2Mod.Tests
             Assert.Same(rooms[0], GameHost.CurrentRoom());
 
             GameHost.Vote(3, true);
+
+            Assert.False(Repo2Runtime.Instance.ContinuePromptActive);
+            Assert.Same(rooms[1], GameHost.CurrentRoom());
+        }
+
+        [Fact]
+        public void Votes_AVoterWhoLeavesWithoutVotingIsDropped()
+        {
+            Repo2DoorRoomVisual[] rooms = TestGame.EnterDoors(players: 3);
+            GameHost.WalkIntoDoor(rooms[0].CorrectIsLeft);
+            GameHost.PressKey(KeyCode.Y);
+            GameHost.Vote(2, true);
+
+            PhotonNetwork.DropStandInPlayer(3);
+            Engine.RunSeconds(0.1f);
 
             Assert.False(Repo2Runtime.Instance.ContinuePromptActive);
             Assert.Same(rooms[1], GameHost.CurrentRoom());
