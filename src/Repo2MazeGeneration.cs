@@ -622,13 +622,14 @@ internal static class Repo2MazeGeneration
     private static IEnumerator WaitForSupportObjects(Level level, int extractionCount)
     {
         // Only what SpawnSupportPrefabs could spawn from the level's valid prefabs is waited for.
-        var startRooms = Repo2Reflect.GetField(level, "StartRooms", new List<PrefabRef>());
-        while (startRooms.Any(prefab => prefab != null && prefab.IsValid()) && Object.FindObjectsOfType<StartRoom>(true).Length == 0)
+        var startRoomExpected = Repo2Reflect.GetField(level, "StartRooms", new List<PrefabRef>()).Any(prefab => prefab != null && prefab.IsValid());
+        var extractionExpected = GetExtractionPrefabs(level).Count > 0;
+        while (startRoomExpected && Object.FindObjectsOfType<StartRoom>(true).Length == 0)
         {
             yield return new WaitForSeconds(0.1f);
         }
 
-        while (GetExtractionPrefabs(level).Count > 0 && Object.FindObjectsOfType<ExtractionPoint>(true).Length < extractionCount)
+        while (extractionExpected && Object.FindObjectsOfType<ExtractionPoint>(true).Length < extractionCount)
         {
             yield return new WaitForSeconds(0.1f);
         }

@@ -174,9 +174,14 @@ namespace Photon.Pun
                 return;
             }
 
+            NotifyCallbacks(callbacks => callbacks.OnPlayerLeftRoom(player));
+        }
+
+        private static void NotifyCallbacks(Action<MonoBehaviourPunCallbacks> call)
+        {
             foreach (MonoBehaviourPunCallbacks callbacks in Engine.LiveBehaviours().OfType<MonoBehaviourPunCallbacks>().ToArray())
             {
-                callbacks.OnPlayerLeftRoom(player);
+                call(callbacks);
             }
         }
 
@@ -189,11 +194,7 @@ namespace Photon.Pun
 
             CurrentRoom = null;
             LocalPlayer = new Player(1);
-            foreach (MonoBehaviourPunCallbacks callbacks in Engine.LiveBehaviours().OfType<MonoBehaviourPunCallbacks>().ToArray())
-            {
-                callbacks.OnLeftRoom();
-            }
-
+            NotifyCallbacks(callbacks => callbacks.OnLeftRoom());
             return true;
         }
 
