@@ -172,13 +172,13 @@ internal sealed class Repo2DoorsQuestion
             // Consonants shift one place up or down the alphabet, e.g. 'b' becomes 'a' or 'c'.
             // Clamping keeps 'z' + 1 at 'z', which equals the original, so it falls to 'x'.
             var delta = random.Next(0, 2) == 0 ? 1 : -1;
-            var upperOrLower = char.IsUpper(originalCharacter);
-            var lowerBound = upperOrLower ? 'A' : 'a';
-            var upperBound = upperOrLower ? 'Z' : 'z';
+            var isUpper = char.IsUpper(originalCharacter);
+            var lowerBound = isUpper ? 'A' : 'a';
+            var upperBound = isUpper ? 'Z' : 'z';
             replacement = (char)Mathf.Clamp(originalCharacter + delta, lowerBound, upperBound);
             if (!char.IsLetter(replacement) || replacement == originalCharacter)
             {
-                replacement = upperOrLower ? 'X' : 'x';
+                replacement = isUpper ? 'X' : 'x';
             }
         }
 
@@ -197,9 +197,9 @@ internal sealed class Repo2DoorsQuestion
     /// Hue comes from the key's hash modulo 360, e.g. hash 725 gives 5/360. Math.Abs throws
     /// OverflowException if the hash is int.MinValue.
     /// </summary>
-    private static Color CreateAccentColor(string domain)
+    private static Color CreateAccentColor(string assetKey)
     {
-        var hash = Math.Abs(domain.GetHashCode());
+        var hash = Math.Abs(assetKey.GetHashCode());
         var hue = (hash % 360) / 360f;
         return Color.HSVToRGB(hue, 0.62f, 1f);
     }

@@ -378,10 +378,9 @@ namespace Repo2Mod
         }
 
         /// <summary>
-        /// Wall gaps sit at x = ±6.6, each 4.8 wide. leftEdge is the outer edge of the left gap
-        /// (-9.0) and leftOuter its inner edge (-4.2). rightEdge is the inner edge of the right gap
-        /// (4.2) and rightOuter its outer edge (9.0). That gives segments 3.0 wide centered at
-        /// ±10.5 and 8.4 wide centered at 0.
+        /// Wall gaps sit at x = ±6.6, each 4.8 wide: the left gap runs from -9.0 to -4.2 and the
+        /// right one from 4.2 to 9.0. That gives segments 3.0 wide centered at ±10.5 and 8.4 wide
+        /// centered at 0.
         /// </summary>
         private static void CreateTwoDoorWall(Transform parent, float zPosition)
         {
@@ -389,14 +388,14 @@ namespace Repo2Mod
             float doorCenterLeft = -DoorOffsetX;
             float doorCenterRight = DoorOffsetX;
             float doorHalfWidth = DoorWidth * 0.5f;
-            float leftEdge = doorCenterLeft - doorHalfWidth;
-            float rightEdge = doorCenterRight - doorHalfWidth;
-            float leftOuter = doorCenterLeft + doorHalfWidth;
-            float rightOuter = doorCenterRight + doorHalfWidth;
+            float leftDoorOuterEdge = doorCenterLeft - doorHalfWidth;
+            float rightDoorInnerEdge = doorCenterRight - doorHalfWidth;
+            float leftDoorInnerEdge = doorCenterLeft + doorHalfWidth;
+            float rightDoorOuterEdge = doorCenterRight + doorHalfWidth;
 
-            CreateWallSegment(parent, "Front Outer Left", (-outerHalfWidth + leftEdge) * 0.5f, zPosition, (leftEdge + outerHalfWidth));
-            CreateWallSegment(parent, "Front Center", (leftOuter + rightEdge) * 0.5f, zPosition, (rightEdge - leftOuter));
-            CreateWallSegment(parent, "Front Outer Right", (rightOuter + outerHalfWidth) * 0.5f, zPosition, (outerHalfWidth - rightOuter));
+            CreateWallSegment(parent, "Front Outer Left", (-outerHalfWidth + leftDoorOuterEdge) * 0.5f, zPosition, leftDoorOuterEdge + outerHalfWidth);
+            CreateWallSegment(parent, "Front Center", (leftDoorInnerEdge + rightDoorInnerEdge) * 0.5f, zPosition, rightDoorInnerEdge - leftDoorInnerEdge);
+            CreateWallSegment(parent, "Front Outer Right", (rightDoorOuterEdge + outerHalfWidth) * 0.5f, zPosition, outerHalfWidth - rightDoorOuterEdge);
 
             // The header fills the 2.8 above the 5.2-high door openings; its center at 6.6 is 5.2
             // + 2.8/2.

@@ -617,17 +617,17 @@ namespace Repo2Mod
 
         private static void DrawRing(Color[] pixels, int width, int height, Vector2 center, float radius, float thickness, Color color)
         {
-            // These bounds are distances, not squares. The ring is drawn out to thickness on each
-            // side of the radius, with alpha fading to 0 at the band edges.
-            var innerSq = Mathf.Max(0f, radius - thickness);
-            var outerSq = radius + thickness;
+            // The ring is drawn out to thickness on each side of the radius, with alpha fading to 0
+            // at the band edges.
+            var innerRadius = Mathf.Max(0f, radius - thickness);
+            var outerRadius = radius + thickness;
 
             for (var y = 0; y < height; y++)
             {
                 for (var x = 0; x < width; x++)
                 {
                     var distance = Vector2.Distance(new Vector2(x + 0.5f, y + 0.5f), center);
-                    if (distance < innerSq || distance > outerSq)
+                    if (distance < innerRadius || distance > outerRadius)
                     {
                         continue;
                     }
