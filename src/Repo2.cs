@@ -10,7 +10,7 @@ using UnityEngine.UI;
 
 namespace Repo2Mod
 {
-    internal sealed class Repo2HunterDrone : UnityEngine.MonoBehaviour
+    internal sealed class Repo2HunterDrone : MonoBehaviour
     {
         internal Vector3 PointA;
         internal Vector3 PointB;
@@ -29,10 +29,10 @@ namespace Repo2Mod
         {
             // PingPong maps time into 0..1 and back, so t sweeps A to B and returns; the random
             // phase keeps drones from moving in lockstep.
-            float t = UnityEngine.Mathf.PingPong((UnityEngine.Time.time + phase) * MovementSpeed, 1f);
-            transform.position = UnityEngine.Vector3.Lerp(PointA, PointB, t);
-            transform.Rotate(0f, 180f * UnityEngine.Time.deltaTime, 0f, UnityEngine.Space.Self);
-            damageTimer -= UnityEngine.Time.deltaTime;
+            float t = Mathf.PingPong((Time.time + phase) * MovementSpeed, 1f);
+            transform.position = Vector3.Lerp(PointA, PointB, t);
+            transform.Rotate(0f, 180f * Time.deltaTime, 0f, Space.Self);
+            damageTimer -= Time.deltaTime;
 
             if (damageTimer > 0f || GameDirector.instance == null)
             {
@@ -46,7 +46,7 @@ namespace Repo2Mod
                     continue;
                 }
 
-                if (UnityEngine.Vector3.Distance(avatar.transform.position, transform.position) > HurtRadius)
+                if (Vector3.Distance(avatar.transform.position, transform.position) > HurtRadius)
                 {
                     continue;
                 }

@@ -714,8 +714,7 @@ internal static class Repo2Reflect
 
     internal static bool TryInvokeMethod(object instance, string methodName, params object?[] args)
     {
-        bool invoked = TryInvokeMethod(instance, methodName, out object? _, args);
-        return invoked;
+        return TryInvokeMethod(instance, methodName, out object? _, args);
     }
 
     /// <summary>
@@ -742,10 +741,6 @@ internal static class Repo2Reflect
         if (value is T typedValue)
         {
             result = typedValue;
-        }
-        else if (value == null)
-        {
-            result = default!;
         }
 
         return true;

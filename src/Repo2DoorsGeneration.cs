@@ -1147,8 +1147,7 @@ namespace Repo2Mod
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.IgnoreCase);
             if (property != null && property.CanWrite && property.PropertyType.IsEnum)
             {
-                if (Enum.GetNames(property.PropertyType).Length > 0 &&
-                    Array.Exists(Enum.GetNames(property.PropertyType), name => string.Equals(name, enumName, StringComparison.OrdinalIgnoreCase)))
+                if (Array.Exists(Enum.GetNames(property.PropertyType), name => string.Equals(name, enumName, StringComparison.OrdinalIgnoreCase)))
                 {
                     object value = Enum.Parse(property.PropertyType, enumName, true);
                     property.SetValue(instance, value);

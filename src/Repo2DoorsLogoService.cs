@@ -134,9 +134,7 @@ namespace Repo2Mod
             // same logo waits in the loop above instead of building its own copy; it is cleared
             // again only after the texture is in the cache.
             PendingTextureKeys.Add(sourceKey);
-            Texture2D? loadedTexture = null;
-
-            loadedTexture ??= GenerateFallbackSource(logoKey, accentColor);
+            var loadedTexture = GenerateFallbackSource(logoKey, accentColor);
             CacheTexture(sourceKey, loadedTexture, true);
             PendingTextureKeys.Remove(sourceKey);
             onReady(loadedTexture);
@@ -384,7 +382,7 @@ namespace Repo2Mod
         {
             var card = new Texture2D(CardWidth, CardHeight, TextureFormat.RGBA32, false)
             {
-                name = $"2 Doors Card",
+                name = "2 Doors Card",
                 hideFlags = HideFlags.HideAndDontSave
             };
             card.wrapMode = TextureWrapMode.Clamp;

@@ -324,7 +324,7 @@ internal sealed class Repo2Runtime : MonoBehaviourPunCallbacks
 
         // Only the master writes, and only when the key is absent, so a seed already pushed by
         // RerollQueuedSeed is kept.
-        if (PhotonNetwork.IsMasterClient && !((Hashtable)PhotonNetwork.CurrentRoom.CustomProperties).ContainsKey(RoomSeedKey))
+        if (PhotonNetwork.IsMasterClient && !PhotonNetwork.CurrentRoom.CustomProperties.ContainsKey(RoomSeedKey))
         {
             currentRunSeed = GenerateSeedValue();
             Hashtable roomProps = new Hashtable
@@ -336,7 +336,7 @@ internal sealed class Repo2Runtime : MonoBehaviourPunCallbacks
 
         // The master waits here too and takes its seed from the room property rather than from its
         // local value.
-        while (!((Hashtable)PhotonNetwork.CurrentRoom.CustomProperties).ContainsKey(RoomSeedKey))
+        while (!PhotonNetwork.CurrentRoom.CustomProperties.ContainsKey(RoomSeedKey))
         {
             yield return null;
         }
