@@ -249,7 +249,7 @@ namespace Repo2Mod
                 CreateRoomFrame(roomRoot.transform);
                 CreateRoomLighting(roomRoot.transform, room.Question.AccentColor);
 
-                RoomVolume roomVolume = CreateRoomVolume(roomRoot.transform, $"2 Doors Volume {room.RoomNumber}", new Vector3(22f, 8f, 19f), truck: false, extraction: false);
+                RoomVolume roomVolume = CreateRoomVolume(roomRoot.transform, $"2 Doors Volume {room.RoomNumber}", new Vector3(22f, RoomHeight, 19f), truck: false, extraction: false);
                 LevelPoint levelPoint = CreateLevelPoint(roomRoot.transform, $"2 Doors Point {room.RoomNumber}", Vector3.zero, truck: false);
                 Repo2Reflect.SetField(levelPoint, "Room", roomVolume);
                 ConnectPoints(previousPoint, levelPoint);
@@ -371,9 +371,9 @@ namespace Repo2Mod
         {
             CreateBlock(parent, "Floor", new Vector3(0f, -0.5f, 0f), new Vector3(RoomWidth, 1f, RoomLength), Repo2DoorsMaterialLibrary.Floor);
             CreateBlock(parent, "Ceiling", new Vector3(0f, 8.5f, 0f), new Vector3(RoomWidth, 1f, RoomLength), Repo2DoorsMaterialLibrary.Ceiling);
-            CreateBlock(parent, "Wall Left", new Vector3(-12f, 4f, 0f), new Vector3(1f, 8f, RoomLength), Repo2DoorsMaterialLibrary.Wall);
-            CreateBlock(parent, "Wall Right", new Vector3(12f, 4f, 0f), new Vector3(1f, 8f, RoomLength), Repo2DoorsMaterialLibrary.Wall);
-            CreateBlock(parent, "Wall Back", new Vector3(0f, 4f, -10f), new Vector3(RoomWidth, 8f, 1f), Repo2DoorsMaterialLibrary.Wall);
+            CreateBlock(parent, "Wall Left", new Vector3(-12f, 4f, 0f), new Vector3(WallThickness, RoomHeight, RoomLength), Repo2DoorsMaterialLibrary.Wall);
+            CreateBlock(parent, "Wall Right", new Vector3(12f, 4f, 0f), new Vector3(WallThickness, RoomHeight, RoomLength), Repo2DoorsMaterialLibrary.Wall);
+            CreateBlock(parent, "Wall Back", new Vector3(0f, 4f, -10f), new Vector3(RoomWidth, RoomHeight, WallThickness), Repo2DoorsMaterialLibrary.Wall);
             CreateTwoDoorWall(parent, 10f);
         }
 
@@ -399,7 +399,7 @@ namespace Repo2Mod
 
             // The header fills the 2.8 above the 5.2-high door openings; its center at 6.6 is 5.2
             // + 2.8/2.
-            CreateBlock(parent, "Front Header", new Vector3(0f, 6.6f, zPosition), new Vector3(RoomWidth, RoomHeight - DoorHeight, 1f), Repo2DoorsMaterialLibrary.Wall);
+            CreateBlock(parent, "Front Header", new Vector3(0f, 6.6f, zPosition), new Vector3(RoomWidth, RoomHeight - DoorHeight, WallThickness), Repo2DoorsMaterialLibrary.Wall);
             CreateDoorFrame(parent, new Vector3(-DoorOffsetX, DoorHeight * 0.5f, zPosition - 0.05f));
             CreateDoorFrame(parent, new Vector3(DoorOffsetX, DoorHeight * 0.5f, zPosition - 0.05f));
 
@@ -432,7 +432,7 @@ namespace Repo2Mod
                 return;
             }
 
-            CreateBlock(parent, name, new Vector3(centerX, DoorHeight * 0.5f, zPosition), new Vector3(width, DoorHeight, 1f), Repo2DoorsMaterialLibrary.Wall);
+            CreateBlock(parent, name, new Vector3(centerX, DoorHeight * 0.5f, zPosition), new Vector3(width, DoorHeight, WallThickness), Repo2DoorsMaterialLibrary.Wall);
         }
 
         private static void CreateDoorFrame(Transform parent, Vector3 center)
