@@ -1,12 +1,5 @@
-using BepInEx;
-using ExitGames.Client.Photon;
-using HarmonyLib;
 using Photon.Pun;
-using REPOLib.Modules;
-using System;
-using System.Reflection;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Repo2Mod
 {

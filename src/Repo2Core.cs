@@ -8,7 +8,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using Photon.Pun;
-using REPOLib;
 using REPOLib.Modules;
 using REPOLib.Objects.Sdk;
 using UnityEngine;

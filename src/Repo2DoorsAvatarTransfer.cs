@@ -1,10 +1,6 @@
-using HarmonyLib;
 using Photon.Pun;
-using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
-using UnityEngine.AI;
 
 namespace Repo2Mod
 {

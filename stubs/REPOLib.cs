@@ -3,22 +3,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace REPOLib
-{
-    /// <summary>Anchors the namespace the plug-in imports; none of its members are called.</summary>
-    public static class Plugin
-    {
-    }
-}
-
-namespace REPOLib.Extensions
-{
-    /// <summary>Anchors the namespace the plug-in imports; none of its members are called.</summary>
-    public static class GameObjectExtensions
-    {
-    }
-}
-
 namespace REPOLib.Objects.Sdk
 {
     public class LevelContent : ScriptableObject

@@ -1,4 +1,4 @@
-// Stand-in for Unity's rendering, audio and text components (UnityEngine, UnityEngine.Rendering):
+// Stand-in for Unity's rendering, audio and text components (UnityEngine):
 // Texture2D holds real pixels, PNG encode and decode are handed on to StbImageWriteSharp and
 // StbImageSharp, materials answer HasProperty from their shader; lights, text and audio are holders.
 using System;
@@ -303,10 +303,4 @@ namespace UnityEngine
         public Vector2 offsetMin { get; set; }
         public Vector2 offsetMax { get; set; }
     }
-}
-
-namespace UnityEngine.Rendering
-{
-    /// <summary>Anchors the namespace the plug-in imports; none of its members are called.</summary>
-    public enum ShadowCastingMode { Off, On }
 }
