@@ -287,9 +287,9 @@ namespace Repo2Mod
             using var sha = SHA1.Create();
             var hash = sha.ComputeHash(Encoding.UTF8.GetBytes(value));
             var builder = new StringBuilder(hash.Length * 2);
-            foreach (var segment in hash)
+            foreach (var hashByte in hash)
             {
-                builder.Append(segment.ToString("x2"));
+                builder.Append(hashByte.ToString("x2"));
             }
 
             return builder.ToString();
@@ -346,12 +346,12 @@ namespace Repo2Mod
             DrawRing(pixels, FallbackSourceSize, FallbackSourceSize, center.center, 66, 18, mainColor);
             // Bits of the logo-key hash pick the shapes and sizes, so the same key always gets the
             // same placeholder. The low 4 bits add 0 to 15 to this rect's height.
-            var accentRadius = 20 + (stableHash & 15);
+            var accentHeight = 20 + (stableHash & 15);
             DrawRoundedRect(
                 pixels,
                 FallbackSourceSize,
                 FallbackSourceSize,
-                new Rect(52, 112, 152, accentRadius),
+                new Rect(52, 112, 152, accentHeight),
                 accentColor,
                 8);
             DrawRoundedRect(
